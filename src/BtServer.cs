@@ -68,7 +68,7 @@ namespace Bt_Wpf
         {
         }
         /// <summary>
-        /// The listen button is enabled only after Disconnect has run.
+        /// The listen button is enabled only after Disconnect or a failed listen setup has run.
         /// </summary>
         public bool GetListenStatus
         {
@@ -96,8 +96,8 @@ namespace Bt_Wpf
         {
             try
             {
-                // The flags flip before any await. The empty catch below leaves them flipped if
-                // setup throws.
+                // The flags flip before any await. The catch below logs a failed setup and flips
+                // them back, so listening can be started again.
                 this.ListenButton = false;
                 this.DisconnectButton = true;
                 // The provider is reused across calls. Disconnect nulls it, so the next listen
@@ -128,6 +128,9 @@ namespace Bt_Wpf
             }
             catch (Exception ex)
             {
+                this.SendLog(ex.Message);
+                this.ListenButton = true;
+                this.DisconnectButton = false;
             }
             finally { };
 
@@ -348,8 +351,9 @@ namespace Bt_Wpf
             WqlEventQuery query =
                 new WqlEventQuery("SELECT * FROM RegistryValueChangeEvent WHERE" + args);
 
-            // Replaces the field's watcher. The earlier instance is neither stopped nor disposed
-            // here.
+            // Replaces the field's watcher. The earlier instance is stopped and disposed first.
+            watcher.Stop();
+            watcher.Dispose();
             watcher = new ManagementEventWatcher(query);
             watcher.EventArrived += new EventArrivedEventHandler(watcher_EventArrived);
 
@@ -523,7 +527,7 @@ namespace Bt_Wpf
                     
                     // Property 1 is the hardware ID list. Only devices in the BtGuid class whose
                     // IDs contain "USB" are checked.
-                    if (devdata.classGuid == BtGuid && GetStringPropertyForDevice(info, devdata, 1).Contains("USB"))
+                    if (devdata.classGuid == BtGuid && (GetStringPropertyForDevice(info, devdata, 1) ?? "").Contains("USB"))
                     {
                         int status = 0, problemcode = 0;
                         bRetEnumDev = true;
