@@ -76,13 +76,11 @@ namespace Bt_Wpf
         }
 
         /// <summary>
-        /// Selects the GPU and reads its limits, so the Get_* values describe it without a
-        /// RunReadOCinfo after this call.
+        /// Selects the GPU; the Get_* values describe it after the next RunReadOCinfo.
         /// </summary>
         public void SwitchGpu(int gpuIndex)
         {
             this.GpuIndex = gpuIndex;
-            this.RunReadOCinfo();
         }
 
         /// <summary>

@@ -338,6 +338,7 @@ namespace Bt_Wpf
                 if (GPUcount >= 2)
                 {
                     gpu.SwitchGpu(1);
+                    gpu.RunReadOCinfo();
                     mStatus = Registry.GetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUMOC2_Freq", "0").ToString();
                     coreStatus = Registry.GetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC2_Freq", "0").ToString();
                     ocStatus = Registry.GetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC2_Status", "0").ToString();
@@ -412,6 +413,7 @@ namespace Bt_Wpf
                         // GPU 1 is selected before its limits are checked. If its check fails, GPU
                         // 0 settings are already saved and applied, and the reply is FAIL.
                         gpu.SwitchGpu(1);
+                        gpu.RunReadOCinfo();
                         ocstatus = tmp[5];
                         new_freq2 = tmp[6];
                         new_mode2 = tmp[7];

@@ -46,11 +46,13 @@ namespace Bt_Wpf.Tests
         }
 
         [Fact]
-        public void SwitchGpuReadsTheLimitsOfThatGpu()
+        public void RunReadOCinfoReadsTheLimitsOfTheSelectedGpu()
         {
             GpuOc gpu = new GpuOc();
             gpu.SwitchGpu(0);
+            gpu.RunReadOCinfo();
             gpu.SwitchGpu(1);
+            gpu.RunReadOCinfo();
 
             Assert.Equal("700", gpu.Get_Core_Max);
             Assert.Equal("-700", gpu.Get_Core_Min);
