@@ -184,9 +184,9 @@ namespace Bt_Wpf
         {
             // Only the first '^'-separated field picks the action, and unknown codes are ignored.
             // An empty message gives an empty code, which matches nothing.
-            string tmp = msg.Split('^')[0];
+            string code = msg.Split('^')[0];
 
-            switch (tmp)
+            switch (code)
             {
                 case "P0":
                     _PageIndex = 0;  //Mode
@@ -370,21 +370,21 @@ namespace Bt_Wpf
             {
                 // The message must hold at least five fields, and eight when two GPUs are present;
                 // a shorter one throws IndexOutOfRangeException and the tablet gets FAIL.
-                string[] tmp = msg.Split('^');
+                string[] fields = msg.Split('^');
                 //Save reg
-                string ocstatus = tmp[1];
-                string mode_temp = tmp[2];
-                string new_freq = tmp[3];
-                string gpu2_mode = tmp[4];
-                string new_freq2 = "0";
-                string new_mode2 = "0";
+                string ocstatus = fields[1];
+                string core_freq = fields[2];
+                string memory_freq = fields[3];
+                string fan_value = fields[4];
+                string core_freq2 = "0";
+                string memory_freq2 = "0";
 
                 // The tablet sends the fan offset doubled; halving here mirrors the doubling in
                 // GetOcSetting, so 7 read back becomes 14 and 14 sent becomes 7. Math.Round uses
                 // banker's rounding, so 5 becomes 2 and 7 becomes 4.
-                int fan_offset = (int)Math.Round((Convert.ToInt32(gpu2_mode)) / 2.0, 0);
-                int core_offset = Convert.ToInt32(mode_temp);
-                int memory_offset = Convert.ToInt32(new_freq);
+                int fan_offset = (int)Math.Round((Convert.ToInt32(fan_value)) / 2.0, 0);
+                int core_offset = Convert.ToInt32(core_freq);
+                int memory_offset = Convert.ToInt32(memory_freq);
                 // Clocks and registry are changed only on AC power; on battery nothing is written,
                 // yet the tablet still receives PASS.
                 if (System.Windows.SystemParameters.PowerLineStatus == System.Windows.PowerLineStatus.Online)
@@ -395,8 +395,8 @@ namespace Bt_Wpf
                     // after SwitchGpu and before this check; an out-of-range value throws before
                     // any registry write or clock change.
                     CheckOcRange(core_offset, memory_offset);
-                    Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC_Freq", mode_temp);
-                    Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUMOC_Freq", new_freq);
+                    Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC_Freq", core_freq);
+                    Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUMOC_Freq", memory_freq);
                     Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUFanOffset", fan_offset.ToString());
                     if (ocstatus == "0") Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC_Status", "0");
                     else Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC_Status", ocstatus);
@@ -414,15 +414,15 @@ namespace Bt_Wpf
                         // 0 settings are already saved and applied, and the reply is FAIL.
                         gpu.SwitchGpu(1);
                         gpu.RunReadOCinfo();
-                        ocstatus = tmp[5];
-                        new_freq2 = tmp[6];
-                        new_mode2 = tmp[7];
-                        int core_offset2 = Convert.ToInt32(new_freq2);
-                        int memory_offset2 = Convert.ToInt32(new_mode2);
+                        ocstatus = fields[5];
+                        core_freq2 = fields[6];
+                        memory_freq2 = fields[7];
+                        int core_offset2 = Convert.ToInt32(core_freq2);
+                        int memory_offset2 = Convert.ToInt32(memory_freq2);
                         CheckOcRange(core_offset2, memory_offset2);
                         //Set GPUOC_Freq / GPUMOC_Freq
-                        Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC2_Freq", new_freq2);
-                        Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUMOC2_Freq", new_mode2);
+                        Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC2_Freq", core_freq2);
+                        Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUMOC2_Freq", memory_freq2);
                         if (ocstatus == "0") Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC2_Status", "0");
                         else Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC2_Status", ocstatus);
 
@@ -431,9 +431,9 @@ namespace Bt_Wpf
                         arg = "1_m_" + memory_offset2;
                         SetWMI.FileExec("gpuoccontrol.exe", arg);
                     }
-                    // With one GPU, new_freq2 and new_mode2 stay "0", so only GPU 0 offsets decide
+                    // With one GPU, core_freq2 and memory_freq2 stay "0", so only GPU 0 offsets decide
                     // the icon. The fan offset plays no part.
-                    if (mode_temp == "0" && new_freq == "0" && new_freq2 == "0" && new_mode2 == "0")
+                    if (core_freq == "0" && memory_freq == "0" && core_freq2 == "0" && memory_freq2 == "0")
                     {
                         SetWMI.SetCommand2Outlog("Arg001^304");
                         SetWMI.UpdateGPUOCIcon(0);
