@@ -29,7 +29,7 @@ namespace Bt_Wpf
         /// Root for keyPath. GetBtServiceState opens keyPath relative to HKLM, which matches the
         /// hive named in the WMI query.
         /// </summary>
-        private RegistryKey start = Registry.LocalMachine;
+        private RegistryKey rootKey = Registry.LocalMachine;
 
         /// <summary>
         /// SDP attribute 0x0100 is the service name at the primary language base.
@@ -74,7 +74,7 @@ namespace Bt_Wpf
         {
             get { return this.ListenButton; }
         }
-        public bool GetDisconnectSttus
+        public bool GetDisconnectStatus
         {
             get { return this.DisconnectButton; }
 
@@ -172,10 +172,10 @@ namespace Bt_Wpf
                 Console.WriteLine(socket.Information.RemoteHostName.DisplayName);
                 Console.WriteLine(socket.Information.RemoteHostName.RawName);
 
-                var dbgTest2 = await DeviceInformation.FindAllAsync(RfcommDeviceService.GetDeviceSelector(RfcommServiceId.FromUuid(RfcommChatServiceUuid)));
-                foreach (Windows.Devices.Enumeration.DeviceInformation bTDevice in dbgTest2)
+                var devices = await DeviceInformation.FindAllAsync(RfcommDeviceService.GetDeviceSelector(RfcommServiceId.FromUuid(RfcommChatServiceUuid)));
+                foreach (Windows.Devices.Enumeration.DeviceInformation device in devices)
                 {
-                    Console.WriteLine(bTDevice.Name);
+                    Console.WriteLine(device.Name);
                 }
 
 
@@ -375,7 +375,7 @@ namespace Bt_Wpf
         private int GetBtServiceState()//블루투스를 1,  아니면 0을 보내고, 그 이전에 읽는데 실패하면 2를 보내준다.
         {
             int ret;
-            var key = start.OpenSubKey(keyPath);
+            var key = rootKey.OpenSubKey(keyPath);
             object value = key != null ? key.GetValue(valueName) : null;
             // The value is compared as text, so a DWORD 1 and a string "1" both give 1. A missing
             // key or value, or any other content, gives 2.

@@ -238,7 +238,7 @@ namespace Bt_Wpf
                 }
                 // Listening restarts after any status change unless the server reports a
                 // deliberate disconnect.
-                if (myServer.GetDisconnectSttus == false)
+                if (myServer.GetDisconnectStatus == false)
                 {
                     myServer.SetListenStart();
                 }
