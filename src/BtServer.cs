@@ -104,8 +104,7 @@ namespace Bt_Wpf
                 // creates a fresh one.
                 if (this.rfcommProvider == null)
                 {
-                    var rfcommProvider = await RfcommServiceProvider.CreateAsync(RfcommServiceId.FromUuid(RfcommChatServiceUuid));
-                    this.rfcommProvider = rfcommProvider;
+                    this.rfcommProvider = await RfcommServiceProvider.CreateAsync(RfcommServiceId.FromUuid(RfcommChatServiceUuid));
                 }
                 // Create a listener for this service and start listening
                 this.socketListener = new StreamSocketListener();
@@ -260,8 +259,7 @@ namespace Bt_Wpf
                 if(socket != null)
                 {
                   
-                    string message = msg;
-                    this.writer.WriteString(message);
+                    this.writer.WriteString(msg);
                     await this.writer.StoreAsync();
                 }
                 else
@@ -531,9 +529,8 @@ namespace Bt_Wpf
                     {
                         int status = 0, problemcode = 0;
                         bRetEnumDev = true;
-                        // Zero is CR_SUCCESS. The checks run in order: problem flags first, then
-                        // started.
-                        if (CM_Get_DevNode_Status(ref status, ref problemcode, devdata.devInst, 0) == 0)
+                        // The checks run in order: problem flags first, then started.
+                        if (CM_Get_DevNode_Status(ref status, ref problemcode, devdata.devInst, 0) == CR_SUCCESS)
                         {
                             if ((status & DN_HAS_PROBLEM) != 0)
                             {
@@ -606,8 +603,7 @@ namespace Bt_Wpf
                 buf = Marshal.AllocHGlobal((int)bufsize);
                 reqsize = 0;                // just in case
 
-                // consume the return value to prevent compiler warning
-                var x = SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out proptype, buf, bufsize, ref reqsize);
+                SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out proptype, buf, bufsize, ref reqsize);
                 // Only reqsize bytes are copied, so the string length follows what the API
                 // reported.
                 byte[] data = new byte[reqsize];

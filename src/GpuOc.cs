@@ -63,11 +63,11 @@ namespace Bt_Wpf
             GI.gpu_name = "";
             try
             {
-                string[] tmp = RunTool("nvidia-smi", "-i " + gpuIndex + " --query-gpu=clocks.gr,clocks.mem,temperature.gpu,name --format=csv,noheader,nounits").Trim().Split(new[] { ',' }, 4);
-                int.TryParse(tmp[0].Trim(), out GI.freq_new);
-                int.TryParse(tmp[1].Trim(), out GI.freq_M_new);
-                int.TryParse(tmp[2].Trim(), out GI.Temp_new);
-                GI.gpu_name = tmp[3].Trim();
+                string[] fields = RunTool("nvidia-smi", "-i " + gpuIndex + " --query-gpu=clocks.gr,clocks.mem,temperature.gpu,name --format=csv,noheader,nounits").Trim().Split(new[] { ',' }, 4);
+                int.TryParse(fields[0].Trim(), out GI.freq_new);
+                int.TryParse(fields[1].Trim(), out GI.freq_M_new);
+                int.TryParse(fields[2].Trim(), out GI.Temp_new);
+                GI.gpu_name = fields[3].Trim();
             }
             catch
             {
@@ -89,11 +89,11 @@ namespace Bt_Wpf
         /// </summary>
         public void RunReadOCinfo()
         {
-            string[] tmp = RunTool("gpuoccontrol.exe", this.GpuIndex + "_r").Trim().Split('^');
-            this.Core_Max = tmp[0];
-            this.Core_Min = tmp[1];
-            this.Memory_Max = tmp[2];
-            this.Memory_Min = tmp[3];
+            string[] fields = RunTool("gpuoccontrol.exe", this.GpuIndex + "_r").Trim().Split('^');
+            this.Core_Max = fields[0];
+            this.Core_Min = fields[1];
+            this.Memory_Max = fields[2];
+            this.Memory_Min = fields[3];
         }
 
         /// <summary>

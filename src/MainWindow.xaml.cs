@@ -87,16 +87,16 @@ namespace Bt_Wpf
         //=========================//
         private void SendVersion()
         {
-            StringBuilder temp = new StringBuilder(255);
-            string section = "null";
             int bufferSize = 255;
+            StringBuilder version = new StringBuilder(bufferSize);
+            string defaultValue = "null";
             string app_path = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
             // If oem.ini or its key is missing, the default "null" comes back and no version is
             // sent.
-            GetPrivateProfileString("info", "version", section, temp, bufferSize, app_path + "\\oem.ini");
-            if (temp.ToString() != "null")
+            GetPrivateProfileString("info", "version", defaultValue, version, bufferSize, app_path + "\\oem.ini");
+            if (version.ToString() != "null")
             {
-                myServer.SendMessage("CCVersion^" + temp.ToString());
+                myServer.SendMessage("CCVersion^" + version.ToString());
             }
         }
         //---------------------------------//
@@ -173,10 +173,10 @@ namespace Bt_Wpf
         {
             // BtServer raises this off the UI thread, so the dispatcher timer and WPF state are
             // touched only through Invoke.
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
               {
                   CheckMsg(msg);
-              }));
+              });
         }
         private Windows.Networking.Sockets.StreamSocketInformation _socket = null;
         /*檢查平板訊息代碼*/
@@ -224,7 +224,7 @@ namespace Bt_Wpf
         /*監控是否連線成功(主執行緒) ***/
         private void MyServer_ConnectStatusEvent(string status)
         {
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 if (status.Contains("Client Connected"))
                 {
@@ -242,7 +242,7 @@ namespace Bt_Wpf
                 {
                     myServer.SetListenStart();
                 }
-            }));
+            });
         }
         //=================================//
         private void btn_start_Click(object sender, RoutedEventArgs e)
@@ -273,11 +273,10 @@ namespace Bt_Wpf
         //---------------------------------//
         private void SendGPUMsg()
         {
-            string viewStr = "";
             int GPUcount = gpu.GetGPUCount;
             // The reply starts with "0^0^", then core, memory, temperature and name for each GPU.
             // Only the first two GPUs are ever sent.
-            viewStr = "0^0^" + CallGpuInfo(0);
+            string viewStr = "0^0^" + CallGpuInfo(0);
             if (GPUcount >= 2)
             {
                 viewStr = viewStr + "^" + CallGpuInfo(1);
@@ -402,11 +401,8 @@ namespace Bt_Wpf
                     else Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC_Status", ocstatus);
 
                     //Set Clock
-                    string arg = "";
-                    arg = "0_c_" + core_offset;
-                    SetWMI.FileExec("gpuoccontrol.exe", arg);
-                    arg = "0_m_" + memory_offset;
-                    SetWMI.FileExec("gpuoccontrol.exe", arg);
+                    SetWMI.FileExec("gpuoccontrol.exe", "0_c_" + core_offset);
+                    SetWMI.FileExec("gpuoccontrol.exe", "0_m_" + memory_offset);
                     //--------VGA2-------------
                     if (GPUcount >= 2)
                     {
@@ -426,10 +422,8 @@ namespace Bt_Wpf
                         if (ocstatus == "0") Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC2_Status", "0");
                         else Registry.SetValue(@"HKEY_CURRENT_USER\Software\hotkey\", "GPUOC2_Status", ocstatus);
 
-                        arg = "1_c_" + core_offset2;
-                        SetWMI.FileExec("gpuoccontrol.exe", arg);
-                        arg = "1_m_" + memory_offset2;
-                        SetWMI.FileExec("gpuoccontrol.exe", arg);
+                        SetWMI.FileExec("gpuoccontrol.exe", "1_c_" + core_offset2);
+                        SetWMI.FileExec("gpuoccontrol.exe", "1_m_" + memory_offset2);
                     }
                     // With one GPU, core_freq2 and memory_freq2 stay "0", so only GPU 0 offsets decide
                     // the icon. The fan offset plays no part.
@@ -466,7 +460,7 @@ namespace Bt_Wpf
         /*開啟藍芽設定*/
         private async void OpenBtSetting()
         {
-            bool success = await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-settings:bluetooth"));
+            await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-settings:bluetooth"));
         }
         //*********************************//
 
