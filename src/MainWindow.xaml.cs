@@ -104,10 +104,8 @@ namespace Bt_Wpf
 
         //---------------------------------//
         [DllImport("kernel32", EntryPoint = "GetPrivateProfileString", CharSet = CharSet.Unicode)]
-        
-            #endregion
-
         public static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retStr, int bufferSize, string filePath);
+        #endregion
         //---------------------------------//
         private void SetWMI_CloseEvent()
         {
